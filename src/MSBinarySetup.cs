@@ -84,6 +84,7 @@ namespace MSInstaller
             IDictionary s = e.SavedState;
 
             SetProperties();
+            WriteLog();
 
             // Other APP values leave the installed files untouched after the settings are read.
             if (app=="BinarySetup" || app=="SourceSetup")
