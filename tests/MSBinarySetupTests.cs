@@ -32,7 +32,7 @@ namespace MSInstaller
         }
 
         //com Copies the web application into webFolder and runs the host with the given server
-        //com type and APP until its output holds until; more arguments replace the defaults.
+        //com type and APP, waiting until its output holds until; more holds the further arguments.
         private string Run(string webFolder, string iis, string app, string until, params string[] more)
         {
             Directory.CreateDirectory(webFolder);
@@ -83,7 +83,7 @@ namespace MSInstaller
         [Fact]
         public void IisUsesTheProgramsFolderAndOpensOnlyTheBrowser()
         {
-            string output = Run(target, "IIS", "BinarySetup", "curl", "/VDIR=MSServices");
+            string output = Run(target, "IIS", "BinarySetup", "index.htm", "/VDIR=MSServices");
             Assert.Contains("port 80, installed in /opt/Programs/M\\P\\2.0\\ with its pages in " + target + "<", File.ReadAllText(target + "index.htm"));
             Assert.Contains("<add key=\"Port\" value=\"80\" />", File.ReadAllText(target + "web.config"));
             Assert.Contains("http://localhost:80/MSServices/index.htm", output);
