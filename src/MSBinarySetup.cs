@@ -100,14 +100,14 @@ namespace MSInstaller
         {
             // Each parameter must be supplied on the command line: a missing key makes the indexer
             // return null and ToString throws, which fails the commit.
-            app = Context.Parameters["APP"].ToString().ToString();
-            version = Context.Parameters["VERSION"].ToString().ToString();
-            iis = Context.Parameters["IIS"].ToString().ToString();
-            site = Context.Parameters["SITE"].ToString().ToString();
-            vDir = Context.Parameters["VDIR"].ToString().ToString();
-            programsFolder = Context.Parameters["PROGDIR"].ToString().ToString();
-            manufacturer = Context.Parameters["MANUFACTURER"].ToString().ToString();
-            productName = Context.Parameters["PRODNAME"].ToString().ToString();
+            app = Context.Parameters["APP"].ToString();
+            version = Context.Parameters["VERSION"].ToString();
+            iis = Context.Parameters["IIS"].ToString();
+            site = Context.Parameters["SITE"].ToString();
+            vDir = Context.Parameters["VDIR"].ToString();
+            programsFolder = Context.Parameters["PROGDIR"].ToString();
+            manufacturer = Context.Parameters["MANUFACTURER"].ToString();
+            productName = Context.Parameters["PRODNAME"].ToString();
 
             switch (iis)
 			{
@@ -116,17 +116,17 @@ namespace MSInstaller
                     // PROGDIR must end with a backslash. For example, "C:\Programs\" with M, P and
                     // 2.0 gives "C:\Programs\M\P\2.0\".
                     applicationFolder = string.Format("{0}{1}\\{2}\\{3}\\", programsFolder, manufacturer, productName, version);
-					webFolder= Context.Parameters["TARGET"].ToString().ToString();
+					webFolder= Context.Parameters["TARGET"].ToString();
 					break;
 				case "Cassini":
                     port = "6905";
-                    applicationFolder = Context.Parameters["TARGET"].ToString().ToString();
+                    applicationFolder = Context.Parameters["TARGET"].ToString();
 					// TARGET must end with a backslash because the subfolder is appended directly.
 					webFolder= applicationFolder + "Web\\";
 					break;
 				case "VS":
                     port = "50941";
-                    applicationFolder = Context.Parameters["TARGET"].ToString().ToString();
+                    applicationFolder = Context.Parameters["TARGET"].ToString();
                     webFolder = applicationFolder + "MSServices\\Web\\";
 					break;
 				default:
