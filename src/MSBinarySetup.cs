@@ -81,8 +81,6 @@ namespace MSInstaller
         /// <param name="e"></param>
         private void MSBinarySetup_Committed(object sender, System.Configuration.Install.InstallEventArgs e)
         {
-            IDictionary s = e.SavedState;
-
             SetProperties();
             WriteLog();
 
