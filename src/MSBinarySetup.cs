@@ -157,7 +157,7 @@ namespace MSInstaller
         {
             // Overwrites TestFile.txt on the desktop on each call.
             string fileName= System.Environment.GetFolderPath(
-                Environment.SpecialFolder.DesktopDirectory) + "\\" + @"TestFile.txt";
+                Environment.SpecialFolder.DesktopDirectory) + "\\TestFile.txt";
             using(StreamWriter sw = new StreamWriter(fileName, false))
             {
                 foreach (DictionaryEntry param in Context.Parameters)
